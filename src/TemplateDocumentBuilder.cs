@@ -56,11 +56,10 @@ public sealed class TemplateDocumentBuilder
         if (widthMm <= 0 || heightMm <= 0 || marginMm < 0 || marginMm * 2 >= widthMm || marginMm * 2 >= heightMm)
             throw new ArgumentOutOfRangeException(nameof(widthMm), "The page and its margins must leave some room for the content.");
 
-        (uint Width, uint Height, uint Margin) page = (
+        (_pageWidth, _pageHeight, _margin) = (
             (uint)Math.Round(widthMm * TwipsPerMm),
             (uint)Math.Round(heightMm * TwipsPerMm),
             (uint)Math.Round(marginMm * TwipsPerMm));
-        (_pageWidth, _pageHeight, _margin) = page;
         return this;
     }
 
